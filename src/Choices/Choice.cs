@@ -1,0 +1,14 @@
+namespace Choices
+{
+    /// <summary>
+    /// Values run 0 to 4 implicitly; reordering changes stored numbers.
+    /// </summary>
+    public enum Choice
+    {
+        First,
+        Second,
+        Third,
+        Fourth,
+        Fifth
+    }
+}
