@@ -5,10 +5,10 @@ namespace Choices
     /// </summary>
     public enum Choice
     {
-        First,
-        Second,
-        Third,
-        Fourth,
-        Fifth
+        Offline,
+        Authenticating,
+        Connected,
+        Reconnecting,
+        Forbidden
     }
 }

@@ -154,9 +154,9 @@ namespace Choices
             }
 
             bool isConnected = state == Choice.Connected;
-            // Disconnecting is not counted as active, so during teardown the toggle already shows
-            // the connect label.
-            bool isActive = state == Choice.Connecting
+            // Forbidden is not counted as active, so a blocked client's toggle already shows the
+            // connect label.
+            bool isActive = state == Choice.Authenticating
                             || state == Choice.Connected
                             || state == Choice.Reconnecting;
 
@@ -170,13 +170,13 @@ namespace Choices
                         ? StringTable.GetString96() + detailText + StringTable.GetString28()
                         : StringTable.GetString97();
                     break;
-                case Choice.Connecting:
+                case Choice.Authenticating:
                     statusText = StringTable.GetString98();
                     break;
                 case Choice.Reconnecting:
                     statusText = StringTable.GetString99();
                     break;
-                case Choice.Disconnecting:
+                case Choice.Forbidden:
                     statusText = StringTable.GetString100();
                     break;
                 default:

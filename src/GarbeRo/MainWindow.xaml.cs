@@ -47,10 +47,10 @@ public partial class MainWindow : Window
         _engine.AddLogListener((MetadataRecord t) => Dispatcher.InvokeAsync(() => ApplyTelemetry(t)));
 
         _tray = new TrayIconController();
-        _tray.AddOpenRequested(() => Dispatcher.InvokeAsync(RestoreFromTray));
-        _tray.AddToggleRequested(() => Dispatcher.InvokeAsync(() => ToggleTunnel_Click(this, new RoutedEventArgs())));
-        _tray.AddDetailsRequested(() => Dispatcher.InvokeAsync(() => BtnCopyPublic_Click(this, new RoutedEventArgs())));
-        _tray.AddExitRequested(() => Dispatcher.InvokeAsync(ExitApplication));
+        _tray.OpenRequested += () => Dispatcher.InvokeAsync(RestoreFromTray);
+        _tray.ToggleRequested += () => Dispatcher.InvokeAsync(() => ToggleTunnel_Click(this, new RoutedEventArgs()));
+        _tray.DetailsRequested += () => Dispatcher.InvokeAsync(() => BtnCopyPublic_Click(this, new RoutedEventArgs()));
+        _tray.ExitRequested += () => Dispatcher.InvokeAsync(ExitApplication);
 
         _fullHwid = _config.GetMachineFingerprint();
         // The pill shows the first 10 and last 8 characters; this slicing requires the fingerprint
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         ShowInTaskbar = false;
         Hide();
         // The balloon text depends on whether the tunnel is still running when hidden.
-        _tray.ShowBalloon(_engine.State() == Choice.Running);
+        _tray.ShowBalloon(_engine.State == Choice.Connected);
     }
 
     private void RestoreFromTray()
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
         _tray.UpdateStatus(t.GetOwner(), t.GetTitle());
         switch (t.GetOwner())
         {
-            case Choice.Running:
+            case Choice.Connected:
                 TxtHeaderStatus.Text = "Protected";
                 TxtHeaderStatus.Foreground = new SolidColorBrush(Color.FromRgb(244, 244, 245));
                 HeaderDot.Fill = new SolidColorBrush(Color.FromRgb(255, 255, 255));
@@ -614,9 +614,9 @@ public partial class MainWindow : Window
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(244, 244, 245));
                 ToggleTunnel.IsChecked = true;
                 break;
-            case Choice.Starting:
-            case Choice.Stopping:
-                TxtHeaderStatus.Text = t.GetOwner() == Choice.Starting ? "Starting" : "Stopping";
+            case Choice.Authenticating:
+            case Choice.Reconnecting:
+                TxtHeaderStatus.Text = t.GetOwner() == Choice.Authenticating ? "Starting" : "Reconnecting";
                 TxtHeaderStatus.Foreground = new SolidColorBrush(Color.FromRgb(212, 212, 216));
                 HeaderDot.Fill = new SolidColorBrush(Color.FromRgb(212, 212, 216));
                 HeaderBadge.BorderBrush = new SolidColorBrush(Color.FromRgb(50, 50, 60));
@@ -628,7 +628,7 @@ public partial class MainWindow : Window
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(161, 161, 170));
                 ToggleTunnel.IsChecked = true;
                 break;
-            case Choice.Error:
+            case Choice.Forbidden:
                 TxtHeaderStatus.Text = "Error";
                 TxtHeaderStatus.Foreground = new SolidColorBrush(Color.FromRgb(255, 115, 115));
                 HeaderDot.Fill = new SolidColorBrush(Color.FromRgb(255, 95, 95));
