@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarbeRo;
+
+public partial class App : Application
+{
+}
