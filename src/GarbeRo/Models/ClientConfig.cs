@@ -14,7 +14,7 @@ public sealed class ClientConfig
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     public static string ConfigPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarbeRo", "config.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "GarbeRo", "config.json");
 
     public string ServerHost { get; set; } = "127.0.0.1";
     public string PublicDomain { get; set; } = string.Empty;
