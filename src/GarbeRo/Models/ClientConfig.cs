@@ -52,9 +52,9 @@ public sealed class ClientConfig
         File.WriteAllText(ConfigPath, JsonSerializer.Serialize(this, JsonOptions));
     }
 
-    /// <summary>SHA-256 of the machine and user names: the same on every call and start.</summary>
+    /// <summary>SHA-256 of the machine's name: the same on every call and start.</summary>
     public string GetMachineFingerprint() =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{Environment.MachineName}|{Environment.UserName}")));
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Environment.MachineName)));
 
     public static string GetComputerLabel() => Environment.MachineName;
 
