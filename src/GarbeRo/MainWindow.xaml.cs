@@ -553,9 +553,8 @@ public partial class MainWindow : Window
             // WS is treated as TCP-only and TCP as TCP-only, while UDP checks both tables because
             // its transport value excludes neither; so a UDP preset can light up on a TCP
             // listener.
-            var tcpListening = transport != "ws"
-                && props.GetActiveTcpListeners().Any(ep => ep.Port == port);
-            var udpListening = transport != "tcp"
+            var tcpListening = props.GetActiveTcpListeners().Any(ep => ep.Port == port);
+            var udpListening = transport is not ("tcp" or "ws")
                 && props.GetActiveUdpListeners().Any(ep => ep.Port == port);
 
             var isServing = tcpListening || udpListening;
