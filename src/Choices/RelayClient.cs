@@ -452,6 +452,7 @@ public sealed class RelayClient : IAsyncDisposable
     {
         var sessions = new ConcurrentDictionary<(uint, ushort), UdpSession>();
         using var writeLock = new SemaphoreSlim(1, 1);
+        using var channelCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         try
         {
             try
@@ -459,7 +460,7 @@ public sealed class RelayClient : IAsyncDisposable
                 await using var relay = await ConnectChannelAsync(ControlUdpPacket, null, ct);
                 var cleanup = Task.Run(async () => {
                     using var timer = new PeriodicTimer(TimeSpan.FromSeconds(30));
-                    while (await timer.WaitForNextTickAsync(ct))
+                    while (await timer.WaitForNextTickAsync(channelCts.Token))
                     {
                         var cutoff = Environment.TickCount64 - 120000;
                         foreach (var entry in sessions)
@@ -468,7 +469,7 @@ public sealed class RelayClient : IAsyncDisposable
                                 expired.Client.Dispose();
                         }
                     }
-                }, ct);
+                }, channelCts.Token);
                 var header = new byte[8];
                 while (!ct.IsCancellationRequested)
                 {
@@ -510,7 +511,7 @@ public sealed class RelayClient : IAsyncDisposable
                             }
                             finally
                             {
-                                if (sessions.TryRemove(key, out var closed)) closed.Client.Dispose();
+                                if (sessions.TryRemove(KeyValuePair.Create(key, created))) created.Client.Dispose();
                             }
                         }, ct);
                         return created;
@@ -518,12 +519,14 @@ public sealed class RelayClient : IAsyncDisposable
                     Interlocked.Exchange(ref session.LastActivityTicks, Environment.TickCount64);
                     await session.Client.SendAsync(payload, ct);
                 }
+                channelCts.Cancel();
                 try { await cleanup; } catch { }
             }
             catch { }
         }
         finally
         {
+            channelCts.Cancel();
             foreach (var entry in sessions) entry.Value.Client.Dispose();
             sessions.Clear();
         }
