@@ -465,8 +465,8 @@ public sealed class RelayClient : IAsyncDisposable
                         var cutoff = Environment.TickCount64 - 120000;
                         foreach (var entry in sessions)
                         {
-                            if (Interlocked.Read(ref entry.Value.LastActivityTicks) < cutoff && sessions.TryRemove(entry.Key, out var expired))
-                                expired.Client.Dispose();
+                            if (Interlocked.Read(ref entry.Value.LastActivityTicks) < cutoff && sessions.TryRemove(entry))
+                                entry.Value.Client.Dispose();
                         }
                     }
                 }, channelCts.Token);
