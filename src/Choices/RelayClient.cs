@@ -76,19 +76,19 @@ public sealed class RelayClient : IAsyncDisposable
         var handler = StatusChanged;
         if (handler == null) return;
         var status = new MetadataRecord();
-        status.SetOwner(_state);
-        status.SetTitle(publicEndpoint);
-        status.SetSubtitle(displayEndpoint);
-        status.SetAuthor(targetEndpoint);
-        status.SetDescription(string.IsNullOrEmpty(_accountKey) ? StringTable.GetString5() : _accountKey);
-        status.SetPriority(Volatile.Read(ref _activeStreams));
-        status.SetStartTicks(Interlocked.Read(ref _bytesOut));
-        status.SetEndTicks(Interlocked.Read(ref _bytesIn));
-        status.SetCreatedTicks(Interlocked.Read(ref _lastUploadBytes));
-        status.SetModifiedTicks(Interlocked.Read(ref _lastDownloadBytes));
-        status.SetRank(Volatile.Read(ref _relayRttMs));
+        status.SetState(_state);
+        status.SetPublicEndpoint(publicEndpoint);
+        status.SetDisplayEndpoint(displayEndpoint);
+        status.SetTargetEndpoint(targetEndpoint);
+        status.SetAccountKey(string.IsNullOrEmpty(_accountKey) ? StringTable.GetString5() : _accountKey);
+        status.SetActiveStreams(Volatile.Read(ref _activeStreams));
+        status.SetBytesOut(Interlocked.Read(ref _bytesOut));
+        status.SetBytesIn(Interlocked.Read(ref _bytesIn));
+        status.SetLastUploadBytes(Interlocked.Read(ref _lastUploadBytes));
+        status.SetLastDownloadBytes(Interlocked.Read(ref _lastDownloadBytes));
+        status.SetRelayRttMs(Volatile.Read(ref _relayRttMs));
         status.SetDuration(_state == Choice.Connected && _connectedAt.HasValue ? DateTime.UtcNow - _connectedAt.Value : TimeSpan.Zero);
-        status.SetNote(_connectedMessage);
+        status.SetMessage(_connectedMessage);
         handler(status);
     }
     private bool ValidateCertificate(X509Certificate? cert, SslPolicyErrors errors, string? pin)

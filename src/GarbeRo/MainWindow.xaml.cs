@@ -582,23 +582,23 @@ public partial class MainWindow : Window
     // ------------------------------------------------------------------
     private void ApplyTelemetry(MetadataRecord t)
     {
-        _rawPublicEndpoint = t.GetTitle();
-        _rawDirectIp = t.GetSubtitle();
-        _rawLocalEndpoint = t.GetAuthor();
+        _rawPublicEndpoint = t.GetPublicEndpoint();
+        _rawDirectIp = t.GetDisplayEndpoint();
+        _rawLocalEndpoint = t.GetTargetEndpoint();
         RenderEndpoints();
 
-        TxtRxTotal.Text = FormatBytes(t.GetStartTicks());
-        TxtTxTotal.Text = FormatBytes(t.GetEndTicks());
-        TxtRxRate.Text = FormatBytes(t.GetCreatedTicks()) + "/s";
-        TxtTxRate.Text = FormatBytes(t.GetModifiedTicks()) + "/s";
+        TxtRxTotal.Text = FormatBytes(t.GetBytesOut());
+        TxtTxTotal.Text = FormatBytes(t.GetBytesIn());
+        TxtRxRate.Text = FormatBytes(t.GetLastUploadBytes()) + "/s";
+        TxtTxRate.Text = FormatBytes(t.GetLastDownloadBytes()) + "/s";
         // A negative latency means no measurement yet and is shown as "—".
-        TxtLatency.Text = t.GetRank() < 0 ? "—" : $"{t.GetRank()} ms";
-        TxtPeers.Text = t.GetPriority().ToString();
-        TxtSysAccount.Text = "Account:  " + t.GetDescription();
+        TxtLatency.Text = t.GetRelayRttMs() < 0 ? "—" : $"{t.GetRelayRttMs()} ms";
+        TxtPeers.Text = t.GetActiveStreams().ToString();
+        TxtSysAccount.Text = "Account:  " + t.GetAccountKey();
         TxtUptime.Text = "Uptime " + t.GetDuration().ToString(@"hh\:mm\:ss");
 
-        _tray.UpdateStatus(t.GetOwner(), t.GetTitle());
-        switch (t.GetOwner())
+        _tray.UpdateStatus(t.GetState(), t.GetPublicEndpoint());
+        switch (t.GetState())
         {
             case Choice.Connected:
                 TxtHeaderStatus.Text = "Protected";
@@ -608,21 +608,21 @@ public partial class MainWindow : Window
                 PowerCard.BorderBrush = new SolidColorBrush(Color.FromRgb(64, 64, 76));
                 UptimePill.Opacity = 1;
                 TxtPowerTitle.Text = "Protected";
-                TxtPowerSub.Text = t.GetNote();
+                TxtPowerSub.Text = t.GetMessage();
                 TxtEndpointState.Text = "PUBLIC ENDPOINT";
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(244, 244, 245));
                 ToggleTunnel.IsChecked = true;
                 break;
             case Choice.Authenticating:
             case Choice.Reconnecting:
-                TxtHeaderStatus.Text = t.GetOwner() == Choice.Authenticating ? "Starting" : "Reconnecting";
+                TxtHeaderStatus.Text = t.GetState() == Choice.Authenticating ? "Starting" : "Reconnecting";
                 TxtHeaderStatus.Foreground = new SolidColorBrush(Color.FromRgb(212, 212, 216));
                 HeaderDot.Fill = new SolidColorBrush(Color.FromRgb(212, 212, 216));
                 HeaderBadge.BorderBrush = new SolidColorBrush(Color.FromRgb(50, 50, 60));
                 PowerCard.BorderBrush = new SolidColorBrush(Color.FromRgb(48, 48, 58));
                 UptimePill.Opacity = 0.75;
                 TxtPowerTitle.Text = TxtHeaderStatus.Text;
-                TxtPowerSub.Text = t.GetNote();
+                TxtPowerSub.Text = t.GetMessage();
                 TxtEndpointState.Text = "PUBLIC ENDPOINT · CONNECTING";
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(161, 161, 170));
                 ToggleTunnel.IsChecked = true;
@@ -635,7 +635,7 @@ public partial class MainWindow : Window
                 PowerCard.BorderBrush = new SolidColorBrush(Color.FromRgb(110, 38, 38));
                 UptimePill.Opacity = 0.6;
                 TxtPowerTitle.Text = "Connection failed";
-                TxtPowerSub.Text = t.GetNote();
+                TxtPowerSub.Text = t.GetMessage();
                 TxtEndpointState.Text = "PUBLIC ENDPOINT · ERROR";
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(255, 115, 115));
                 // An engine error can end the tunnel without a Stop click, so the running flag,
@@ -652,7 +652,7 @@ public partial class MainWindow : Window
                 PowerCard.BorderBrush = new SolidColorBrush(Color.FromRgb(30, 30, 37));
                 UptimePill.Opacity = 0.7;
                 TxtPowerTitle.Text = "Disconnected";
-                TxtPowerSub.Text = string.IsNullOrWhiteSpace(t.GetNote()) ? "Pronto para conectar" : t.GetNote();
+                TxtPowerSub.Text = string.IsNullOrWhiteSpace(t.GetMessage()) ? "Pronto para conectar" : t.GetMessage();
                 TxtEndpointState.Text = "PUBLIC ENDPOINT · OFFLINE";
                 TxtEndpointState.Foreground = new SolidColorBrush(Color.FromRgb(113, 113, 122));
                 // Covers the engine reaching Idle by itself; the guard avoids re-enabling inputs

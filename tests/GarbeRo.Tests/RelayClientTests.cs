@@ -43,11 +43,11 @@ public sealed class RelayClientTests : RelayTestBase
 
         await engine.StartAsync();
         var connected = await telemetry.WaitForAsync(Choice.Connected);
-        var publicPort = PortOf(connected.GetTitle());
-        Assert.Equal($"127.0.0.1:{publicPort}", connected.GetTitle());
-        Assert.Equal("127.0.0.1:25565", connected.GetAuthor());
+        var publicPort = PortOf(connected.GetPublicEndpoint());
+        Assert.Equal($"127.0.0.1:{publicPort}", connected.GetPublicEndpoint());
+        Assert.Equal("127.0.0.1:25565", connected.GetTargetEndpoint());
         var saved = ClientConfig.LoadOrCreate().FindCredential();
-        Assert.Equal(connected.GetDescription(), saved?.AccountKey);
+        Assert.Equal(connected.GetAccountKey(), saved?.AccountKey);
 
         await engine.StopAsync();
         Assert.Equal(Choice.Offline, engine.State);
@@ -57,7 +57,7 @@ public sealed class RelayClientTests : RelayTestBase
         // A start again signs in with the saved credentials and keeps the account.
         telemetry.Clear();
         await engine.StartAsync();
-        Assert.Equal(saved!.AccountKey, (await telemetry.WaitForAsync(Choice.Connected)).GetDescription());
+        Assert.Equal(saved!.AccountKey, (await telemetry.WaitForAsync(Choice.Connected)).GetAccountKey());
     }
 
     [Theory]
@@ -77,7 +77,7 @@ public sealed class RelayClientTests : RelayTestBase
         config.ProxyProtocolV2 = proxyProtocol;
         var (engine, telemetry) = NewClient(config);
         await engine.StartAsync();
-        var publicPort = PortOf((await telemetry.WaitForAsync(Choice.Connected)).GetTitle());
+        var publicPort = PortOf((await telemetry.WaitForAsync(Choice.Connected)).GetPublicEndpoint());
 
         using var player = new TcpClient();
         await player.ConnectAsync(IPAddress.Loopback, publicPort);
@@ -112,7 +112,7 @@ public sealed class RelayClientTests : RelayTestBase
         var server = await StartServerAsync();
         var (engine, telemetry) = NewClient(ConfigFor(server, "udp", ((IPEndPoint)echo.Client.LocalEndPoint!).Port));
         await engine.StartAsync();
-        var publicPort = PortOf((await telemetry.WaitForAsync(Choice.Connected)).GetTitle());
+        var publicPort = PortOf((await telemetry.WaitForAsync(Choice.Connected)).GetPublicEndpoint());
 
         using var player = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         // The UDP channel opens after Connected, so the first datagrams may be dropped.
@@ -165,8 +165,8 @@ public sealed class RelayClientTests : RelayTestBase
         telemetry.Clear();
         await engine.StartAsync();
         var connected = await telemetry.WaitForAsync(Choice.Connected);
-        Assert.NotEqual("not-issued-here", connected.GetDescription());
-        Assert.Equal(connected.GetDescription(), config.FindCredential()?.AccountKey);
+        Assert.NotEqual("not-issued-here", connected.GetAccountKey());
+        Assert.Equal(connected.GetAccountKey(), config.FindCredential()?.AccountKey);
     }
 
     [Fact]
@@ -182,7 +182,7 @@ public sealed class RelayClientTests : RelayTestBase
 
         await engine.StartAsync();
         var reconnecting = await telemetry.WaitForAsync(Choice.Reconnecting);
-        Assert.NotEmpty(reconnecting.GetNote());
+        Assert.NotEmpty(reconnecting.GetMessage());
         Assert.Equal(Choice.Reconnecting, engine.State);
     }
 }

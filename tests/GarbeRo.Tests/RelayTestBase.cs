@@ -77,19 +77,19 @@ public abstract class RelayTestBase : IAsyncLifetime
 
         public void Clear() { lock (_records) _records.Clear(); }
 
-        public async Task<MetadataRecord> WaitForAsync(Choice state, string? note = null)
+        public async Task<MetadataRecord> WaitForAsync(Choice state, string? message = null)
         {
             for (var waited = 0; waited < 15000; waited += 50)
             {
                 lock (_records)
                 {
-                    var found = _records.FirstOrDefault(r => r.GetOwner() == state && (note == null || r.GetNote() == note));
+                    var found = _records.FirstOrDefault(r => r.GetState() == state && (message == null || r.GetMessage() == message));
                     if (found != null) return found;
                 }
                 await Task.Delay(50);
             }
             lock (_records)
-                throw new TimeoutException($"No {state} record; seen: " + string.Join(", ", _records.Select(r => $"{r.GetOwner()} '{r.GetNote()}'")));
+                throw new TimeoutException($"No {state} record; seen: " + string.Join(", ", _records.Select(r => $"{r.GetState()} '{r.GetMessage()}'")));
         }
     }
 }

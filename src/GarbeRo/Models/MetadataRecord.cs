@@ -5,50 +5,50 @@ namespace GarbeRo.Models;
 /// <summary>Telemetry snapshot that the engine hands to its listeners.</summary>
 public sealed class MetadataRecord
 {
-    private Choice _owner;
-    private string _title = string.Empty, _subtitle = string.Empty, _author = string.Empty;
-    private string _description = string.Empty, _note = string.Empty;
-    private int _priority, _rank;
-    private long _startTicks, _endTicks, _createdTicks, _modifiedTicks;
+    private Choice _state;
+    private string _publicEndpoint = string.Empty, _displayEndpoint = string.Empty, _targetEndpoint = string.Empty;
+    private string _accountKey = string.Empty, _message = string.Empty;
+    private int _activeStreams, _relayRttMs;
+    private long _bytesOut, _bytesIn, _lastUploadBytes, _lastDownloadBytes;
     private TimeSpan _duration;
 
     /// <summary>Connection state.</summary>
-    public Choice GetOwner() => _owner;
-    public void SetOwner(Choice value) => _owner = value;
+    public Choice GetState() => _state;
+    public void SetState(Choice value) => _state = value;
     /// <summary>Public endpoint.</summary>
-    public string GetTitle() => _title;
-    public void SetTitle(string value) => _title = value;
+    public string GetPublicEndpoint() => _publicEndpoint;
+    public void SetPublicEndpoint(string value) => _publicEndpoint = value;
     /// <summary>Endpoint shown as the direct address.</summary>
-    public string GetSubtitle() => _subtitle;
-    public void SetSubtitle(string value) => _subtitle = value;
+    public string GetDisplayEndpoint() => _displayEndpoint;
+    public void SetDisplayEndpoint(string value) => _displayEndpoint = value;
     /// <summary>Local target endpoint.</summary>
-    public string GetAuthor() => _author;
-    public void SetAuthor(string value) => _author = value;
+    public string GetTargetEndpoint() => _targetEndpoint;
+    public void SetTargetEndpoint(string value) => _targetEndpoint = value;
     /// <summary>Account key.</summary>
-    public string GetDescription() => _description;
-    public void SetDescription(string value) => _description = value;
+    public string GetAccountKey() => _accountKey;
+    public void SetAccountKey(string value) => _accountKey = value;
     /// <summary>Active streams.</summary>
-    public int GetPriority() => _priority;
-    public void SetPriority(int value) => _priority = value;
+    public int GetActiveStreams() => _activeStreams;
+    public void SetActiveStreams(int value) => _activeStreams = value;
     /// <summary>Total bytes from the relay to the target.</summary>
-    public long GetStartTicks() => _startTicks;
-    public void SetStartTicks(long value) => _startTicks = value;
+    public long GetBytesOut() => _bytesOut;
+    public void SetBytesOut(long value) => _bytesOut = value;
     /// <summary>Total bytes from the target to the relay.</summary>
-    public long GetEndTicks() => _endTicks;
-    public void SetEndTicks(long value) => _endTicks = value;
+    public long GetBytesIn() => _bytesIn;
+    public void SetBytesIn(long value) => _bytesIn = value;
     /// <summary>Bytes of the last second, relay to target.</summary>
-    public long GetCreatedTicks() => _createdTicks;
-    public void SetCreatedTicks(long value) => _createdTicks = value;
+    public long GetLastUploadBytes() => _lastUploadBytes;
+    public void SetLastUploadBytes(long value) => _lastUploadBytes = value;
     /// <summary>Bytes of the last second, target to relay.</summary>
-    public long GetModifiedTicks() => _modifiedTicks;
-    public void SetModifiedTicks(long value) => _modifiedTicks = value;
+    public long GetLastDownloadBytes() => _lastDownloadBytes;
+    public void SetLastDownloadBytes(long value) => _lastDownloadBytes = value;
     /// <summary>Round trip to the relay in ms, negative while unmeasured.</summary>
-    public int GetRank() => _rank;
-    public void SetRank(int value) => _rank = value;
+    public int GetRelayRttMs() => _relayRttMs;
+    public void SetRelayRttMs(int value) => _relayRttMs = value;
     /// <summary>Time connected.</summary>
     public TimeSpan GetDuration() => _duration;
     public void SetDuration(TimeSpan value) => _duration = value;
     /// <summary>Status message.</summary>
-    public string GetNote() => _note;
-    public void SetNote(string value) => _note = value;
+    public string GetMessage() => _message;
+    public void SetMessage(string value) => _message = value;
 }
