@@ -54,8 +54,8 @@ public sealed class RelayClient : IAsyncDisposable
 
     public void AddLogListener(Action<string> listener) => LogEmitted += listener;
     public void RemoveLogListener(Action<string> listener) => LogEmitted -= listener;
-    public void AddLogListener(Action<MetadataRecord> listener) => StatusChanged += listener;
-    public void RemoveLogListener(Action<MetadataRecord> listener) => StatusChanged -= listener;
+    public void AddStatusListener(Action<MetadataRecord> listener) => StatusChanged += listener;
+    public void RemoveStatusListener(Action<MetadataRecord> listener) => StatusChanged -= listener;
     public Choice State => _state;
 
     private void Log(string msg) => LogEmitted?.Invoke($"{StringTable.GetString84()}{DateTime.Now.ToString(StringTable.GetString85())}{StringTable.GetString86()}{msg}");

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         // Engine callbacks may arrive off the UI thread, so both listeners marshal through
         // Dispatcher.InvokeAsync before touching controls.
         _engine.AddLogListener((string line) => Dispatcher.InvokeAsync(() => AppendLog(line)));
-        _engine.AddLogListener((MetadataRecord t) => Dispatcher.InvokeAsync(() => ApplyTelemetry(t)));
+        _engine.AddStatusListener((MetadataRecord t) => Dispatcher.InvokeAsync(() => ApplyTelemetry(t)));
 
         _tray = new TrayIconController();
         _tray.OpenRequested += () => Dispatcher.InvokeAsync(RestoreFromTray);

@@ -69,7 +69,7 @@ public abstract class RelayTestBase : IAsyncLifetime
 
         public Telemetry(RelayClient engine)
         {
-            engine.AddLogListener((MetadataRecord record) => { lock (_records) _records.Add(record); });
+            engine.AddStatusListener((MetadataRecord record) => { lock (_records) _records.Add(record); });
             engine.AddLogListener((string line) => { lock (_log) _log.Add(line); });
         }
 
