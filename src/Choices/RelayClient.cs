@@ -136,18 +136,18 @@ public sealed class RelayClient : IAsyncDisposable
             var version = root.TryGetProperty(StringTable.GetString132(), out var versionElement) ? versionElement.GetInt32() : 0;
             var name = root.TryGetProperty(StringTable.GetString133(), out var nameElement) ? nameElement.GetString() ?? StringTable.GetString87() : StringTable.GetString87();
             var result = new ConnectionOptions();
-            result.SetEnabled(ok);
-            result.SetRetries(version);
-            result.SetHost(name);
-            result.SetPath(_relayCertActual);
-            result.SetLimit((int)stopwatch.ElapsedMilliseconds);
+            result.SetOk(ok);
+            result.SetVersion(version);
+            result.SetName(name);
+            result.SetObservedPin(_relayCertActual);
+            result.SetRoundTripMs((int)stopwatch.ElapsedMilliseconds);
             return result;
         }
         catch (Exception ex) {
             var failed = new ConnectionOptions();
-            failed.SetEnabled(false);
-            failed.SetToken(ex.InnerException?.Message ?? ex.Message);
-            failed.SetPath(_relayCertActual);
+            failed.SetOk(false);
+            failed.SetError(ex.InnerException?.Message ?? ex.Message);
+            failed.SetObservedPin(_relayCertActual);
             return failed;
         }
     }
@@ -166,19 +166,19 @@ public sealed class RelayClient : IAsyncDisposable
                 var reason = root.TryGetProperty(StringTable.GetString138(), out var reasonElement) ? reasonElement.GetString() ?? StringTable.GetString57() : StringTable.GetString57();
                 Emit(Choice.Forbidden, reason);
                 var denied = new SecurityFlags();
-                denied.SetCompressed(false);
-                denied.SetEncrypted(true);
-                denied.SetSecret(reason);
+                denied.SetAccepted(false);
+                denied.SetBlocked(true);
+                denied.SetMessage(reason);
                 return denied;
             }
             var flags = new SecurityFlags();
-            flags.SetCompressed(response.IsSuccessStatusCode);
+            flags.SetAccepted(response.IsSuccessStatusCode);
             return flags;
         }
         catch (Exception ex) {
             var failed = new SecurityFlags();
-            failed.SetCompressed(false);
-            failed.SetSecret(ex.InnerException?.Message ?? ex.Message);
+            failed.SetAccepted(false);
+            failed.SetMessage(ex.InnerException?.Message ?? ex.Message);
             return failed;
         }
     }

@@ -404,20 +404,20 @@ public partial class MainWindow : Window
         var result = await _engine.ProbeEndpointAsync(_config.ServerHost, _config.ApiPort, _config.CertPinSha256, default);
         // The observed pin is stored even when the probe fails; the button is enabled only when it
         // is non-blank.
-        _observedPin = result.GetPath();
+        _observedPin = result.GetObservedPin();
         BtnPinObserved.IsEnabled = !string.IsNullOrWhiteSpace(_observedPin);
 
-        if (result.GetEnabled())
+        if (result.GetOk())
         {
             TxtSettingsFeedback.Text =
-                $"Servidor v{result.GetHost()} · relay {result.GetLimit()} · {result.GetRetries()} Mbps\n" +
-                $"Cert pin: {result.GetPath()[..Math.Min(16, result.GetPath().Length)]}…";
-            AppendLog($"Health OK: relay {result.GetLimit()}, pin observado = {result.GetPath()}");
+                $"Servidor v{result.GetName()} · relay {result.GetRoundTripMs()} · {result.GetVersion()} Mbps\n" +
+                $"Cert pin: {result.GetObservedPin()[..Math.Min(16, result.GetObservedPin().Length)]}…";
+            AppendLog($"Health OK: relay {result.GetRoundTripMs()}, pin observado = {result.GetObservedPin()}");
         }
         else
         {
-            TxtSettingsFeedback.Text = "Falha: " + result.GetToken();
-            AppendLog("Health falhou: " + result.GetToken());
+            TxtSettingsFeedback.Text = "Falha: " + result.GetError();
+            AppendLog("Health falhou: " + result.GetError());
         }
         BtnHealth.IsEnabled = true;
     }

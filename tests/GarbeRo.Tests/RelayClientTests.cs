@@ -17,21 +17,21 @@ public sealed class RelayClientTests : RelayTestBase
         var (engine, _) = NewClient(ClientConfig.LoadOrCreate());
 
         var unpinned = await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, "");
-        Assert.False(unpinned.GetEnabled());
-        Assert.Equal(server.CertificatePin, unpinned.GetPath());
+        Assert.False(unpinned.GetOk());
+        Assert.Equal(server.CertificatePin, unpinned.GetObservedPin());
 
-        var pinned = await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, unpinned.GetPath());
-        Assert.True(pinned.GetEnabled());
-        Assert.Equal(RelayServer.Name, pinned.GetHost());
-        Assert.Equal(RelayServer.Version, pinned.GetRetries());
+        var pinned = await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, unpinned.GetObservedPin());
+        Assert.True(pinned.GetOk());
+        Assert.Equal(RelayServer.Name, pinned.GetName());
+        Assert.Equal(RelayServer.Version, pinned.GetVersion());
 
         // The pin may be written as colon-separated upper-case pairs.
         var pairs = string.Join(":", Enumerable.Range(0, 32).Select(i => server.CertificatePin.Substring(i * 2, 2).ToUpperInvariant()));
-        Assert.True((await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, pairs)).GetEnabled());
+        Assert.True((await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, pairs)).GetOk());
 
         var wrong = await engine.ProbeEndpointAsync("127.0.0.1", server.ApiPort, new string('0', 64));
-        Assert.False(wrong.GetEnabled());
-        Assert.NotEmpty(wrong.GetToken());
+        Assert.False(wrong.GetOk());
+        Assert.NotEmpty(wrong.GetError());
     }
 
     [Fact]

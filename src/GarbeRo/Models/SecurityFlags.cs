@@ -3,13 +3,13 @@ namespace GarbeRo.Models;
 /// <summary>Result of a credentials check against the relay API.</summary>
 public sealed class SecurityFlags
 {
-    private bool _compressed, _encrypted;
-    private string _secret = string.Empty;
+    private bool _accepted, _blocked;
+    private string _message = string.Empty;
 
     /// <summary>The server accepted the machine.</summary>
-    public void SetCompressed(bool value) => _compressed = value;
+    public void SetAccepted(bool value) => _accepted = value;
     /// <summary>The server blocked the machine.</summary>
-    public void SetEncrypted(bool value) => _encrypted = value;
+    public void SetBlocked(bool value) => _blocked = value;
     /// <summary>Reason or error message.</summary>
-    public void SetSecret(string value) => _secret = value;
+    public void SetMessage(string value) => _message = value;
 }
