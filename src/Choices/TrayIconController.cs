@@ -34,19 +34,17 @@ namespace Choices
         public TrayIconController()
         {
             // Build the context menu.
-            var menu = new ContextMenuStrip();
+            this.menu = new ContextMenuStrip();
             menu.Renderer = new DarkMenuRenderer();
             // No item has an image, so the image margin would only add empty space.
             menu.ShowImageMargin = false;
-            this.menu = menu;
 
-            var statusItem = new ToolStripMenuItem(StringTable.GetString89());
+            this.statusItem = new ToolStripMenuItem(StringTable.GetString89());
             // The status line is display-only and cannot be clicked.
             statusItem.Enabled = false;
             statusItem.ForeColor = System.Drawing.Color.FromArgb(0xA0, 0xA0, 0xAC);
-            this.statusItem = statusItem;
 
-            var showHideItem = new ToolStripMenuItem(StringTable.GetString90(), null, (_, _) => OpenRequested?.Invoke())
+            var openItem = new ToolStripMenuItem(StringTable.GetString90(), null, (_, _) => OpenRequested?.Invoke())
             {
                 Font = new System.Drawing.Font(StringTable.GetString91(), 9f, System.Drawing.FontStyle.Bold),
             };
@@ -61,7 +59,7 @@ namespace Choices
 
             menu.Items.Add(statusItem);
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(showHideItem);
+            menu.Items.Add(openItem);
             menu.Items.Add(this.toggleItem);
             menu.Items.Add(this.detailsItem);
             menu.Items.Add(new ToolStripSeparator());
@@ -164,8 +162,8 @@ namespace Choices
             switch (state)
             {
                 case Choice.Connected:
-                    // A detail equal to GetString5 gets the plain connected text. Line 170 applies
-                    // the same test, so Details is enabled only when a detail line is shown.
+                    // A detail equal to GetString5 gets the plain connected text. The details item
+                    // below applies the same test, so it is enabled only when a detail is shown.
                     statusText = detailText != StringTable.GetString5()
                         ? StringTable.GetString96() + detailText + StringTable.GetString28()
                         : StringTable.GetString97();
