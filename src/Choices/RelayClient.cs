@@ -431,10 +431,10 @@ public sealed class RelayClient : IAsyncDisposable
             try
             {
                 await using var remote = await ConnectChannelAsync(ControlTcpData, tunnelId, ct);
-                using var localCapture = new TcpClient { NoDelay = true };
-                await localCapture.ConnectAsync(_targetHost, _targetPort, ct);
-                using var local = localCapture.GetStream();
-                var inbound = Forward(remote, local, true, () => { try { localCapture.Client.Shutdown(SocketShutdown.Send); } catch { } }, ct);
+                using var localClient = new TcpClient { NoDelay = true };
+                await localClient.ConnectAsync(_targetHost, _targetPort, ct);
+                using var local = localClient.GetStream();
+                var inbound = Forward(remote, local, true, () => { try { localClient.Client.Shutdown(SocketShutdown.Send); } catch { } }, ct);
                 var outbound = Forward(local, remote, false, null, ct);
                 var finished = await Task.WhenAny(inbound, outbound);
                 var remaining = finished == inbound ? outbound : inbound;
