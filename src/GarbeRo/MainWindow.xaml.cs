@@ -292,7 +292,6 @@ public partial class MainWindow : Window
         if (_isRunning) return;
         if (sender is System.Windows.Controls.Button btn && btn.Tag is string tag)
         {
-            // tag format: "port|transport"
             var parts = tag.Split('|');
             // Tags are "port|transport"; a tag without '|' is ignored. The port string is not
             // checked here, SaveFieldsToConfig(false) rejects a bad one silently.
