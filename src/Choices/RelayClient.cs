@@ -42,7 +42,7 @@ public sealed class RelayClient : IAsyncDisposable
     private DateTime? _connectedAt;
     private HttpClient? _client;
     private Choice _state;
-    private string _connectedMessage = StringTable.GetString62();
+    private string _statusMessage = StringTable.GetString62();
     private string _relayCertActual = string.Empty;
     private event Action<string>? LogEmitted;
     private event Action<MetadataRecord>? StatusChanged;
@@ -59,10 +59,10 @@ public sealed class RelayClient : IAsyncDisposable
     public Choice State => _state;
 
     private void Log(string msg) => LogEmitted?.Invoke($"{StringTable.GetString84()}{DateTime.Now.ToString(StringTable.GetString85())}{StringTable.GetString86()}{msg}");
-    private void Emit(Choice? state = null, string? connectedMessage = null)
+    private void Emit(Choice? state = null, string? statusMessage = null)
     {
         if (state.HasValue) _state = state.Value;
-        if (connectedMessage != null) _connectedMessage = connectedMessage;
+        if (statusMessage != null) _statusMessage = statusMessage;
         var displayEndpoint = StringTable.GetString5();
         var publicEndpoint = StringTable.GetString5();
         var targetEndpoint = StringTable.GetString5();
@@ -88,7 +88,7 @@ public sealed class RelayClient : IAsyncDisposable
         status.SetLastDownloadBytes(Interlocked.Read(ref _lastDownloadBytes));
         status.SetRelayRttMs(Volatile.Read(ref _relayRttMs));
         status.SetDuration(_state == Choice.Connected && _connectedAt.HasValue ? DateTime.UtcNow - _connectedAt.Value : TimeSpan.Zero);
-        status.SetMessage(_connectedMessage);
+        status.SetMessage(_statusMessage);
         handler(status);
     }
     private bool ValidateCertificate(X509Certificate? cert, SslPolicyErrors errors, string? pin)
